@@ -18,7 +18,7 @@ namespace CalviRio.PlanetCrafterTeleport
         public const string ActPlaces = "Places", ActTeleport = "Teleport", ActReturn = "Return",
             ActPadPlaces = "PadPlaces", ActPadReturn = "PadReturn";
         public enum Tab { Mine, Places }
-        public const string MapUrl = "https://maps.example/planet-crafter-map/";
+        public const string MapUrl = "https://calvirio.example/planet-crafter-map/";
 
         private enum View { Places, Settings }
         private enum Section { Controls, Appearance, Behaviour, Data, Help }

@@ -171,8 +171,8 @@ namespace CalviRio.PlanetCrafterTeleport
             // radius 0.5 give 0.5.
             float capsuleHalfLine = height / 2f - radius;
             Vector3 a = controllerCentre - Vector3.up * capsuleHalfLine;
-            Vector3 b = controllerCentre + Vector3.up * capsuleHalfLine;
-            foreach (Collider c in Physics.OverlapCapsule(a, b, radius, Physics.AllLayers, QueryTriggerInteraction.Collide))
+            Vector3 top = controllerCentre + Vector3.up * capsuleHalfLine;
+            foreach (Collider c in Physics.OverlapCapsule(a, top, radius, Physics.AllLayers, QueryTriggerInteraction.Collide))
             {
                 bool contact;
                 if (c == null || OwnCollider(player, c) || c.GetComponentInParent<WaterVolume>() != null || c.isTrigger) continue;

@@ -1,0 +1,93 @@
+using System;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+
+namespace CalviRio.PlanetCrafterTeleport
+{
+    // One command a frame for the panel.
+    internal enum Cmd
+    {
+        None, Up, Down, Left, Right, PageUp, PageDown, Home, End, Next, Prev,
+        Activate, Back, TabLeft, TabRight, SaveHere, Actions
+    }
+
+    // Reads the keyboard and the controller into one command, and which device was used last.
+    internal sealed class PadInput
+    {
+        public bool UsingPad { get; private set; }
+        public bool PlayStation { get; private set; }
+
+        // While a field is being typed in, the keys that edit text stay with the field.
+        public Cmd Read(bool typing)
+        {
+            Gamepad g = Gamepad.current;
+            if (g != null && AnyPressed(g))
+            {
+                UsingPad = true;
+                string name = g.displayName ?? "";
+                PlayStation = name.IndexOf("DualShock", StringComparison.OrdinalIgnoreCase) >= 0
+                    || name.IndexOf("DualSense", StringComparison.OrdinalIgnoreCase) >= 0
+                    || name.IndexOf("PlayStation", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (g.buttonSouth.wasPressedThisFrame) return Cmd.Activate;
+                if (g.buttonEast.wasPressedThisFrame) return Cmd.Back;
+                if (g.dpad.up.wasPressedThisFrame) return Cmd.Up;
+                if (g.dpad.down.wasPressedThisFrame) return Cmd.Down;
+                if (g.dpad.left.wasPressedThisFrame) return Cmd.Left;
+                if (g.dpad.right.wasPressedThisFrame) return Cmd.Right;
+                if (g.leftShoulder.wasPressedThisFrame) return Cmd.TabLeft;
+                if (g.rightShoulder.wasPressedThisFrame) return Cmd.TabRight;
+                if (g.buttonWest.wasPressedThisFrame) return Cmd.SaveHere;
+                if (g.buttonNorth.wasPressedThisFrame) return Cmd.Actions;
+            }
+            Keyboard k = Keyboard.current;
+            if (k == null || !k.anyKey.wasPressedThisFrame) return Cmd.None;
+            UsingPad = false;
+            if (k.escapeKey.wasPressedThisFrame) return Cmd.Back;
+            if (k.enterKey.wasPressedThisFrame || k.numpadEnterKey.wasPressedThisFrame) return Cmd.Activate;
+            if (k.upArrowKey.wasPressedThisFrame) return Cmd.Up;
+            if (k.downArrowKey.wasPressedThisFrame) return Cmd.Down;
+            if (k.tabKey.wasPressedThisFrame) return k.shiftKey.isPressed ? Cmd.Prev : Cmd.Next;
+            if (k.pageUpKey.wasPressedThisFrame) return Cmd.PageUp;
+            if (k.pageDownKey.wasPressedThisFrame) return Cmd.PageDown;
+            if (typing) return Cmd.None;
+            if (k.leftArrowKey.wasPressedThisFrame) return Cmd.Left;
+            if (k.rightArrowKey.wasPressedThisFrame) return Cmd.Right;
+            if (k.homeKey.wasPressedThisFrame) return Cmd.Home;
+            if (k.endKey.wasPressedThisFrame) return Cmd.End;
+            return Cmd.None;
+        }
+
+        private static bool AnyPressed(Gamepad g)
+        {
+            foreach (var c in g.allControls)
+                if (c is ButtonControl b && b.wasPressedThisFrame) return true;
+            return false;
+        }
+
+        // The binding path of the first key or button pressed this frame, for a rebind; null
+        // while nothing was. Esc aborts instead.
+        public static string Captured(out bool aborted)
+        {
+            aborted = false;
+            Keyboard k = Keyboard.current;
+            if (k != null && k.anyKey.wasPressedThisFrame)
+            {
+                if (k.escapeKey.wasPressedThisFrame) { aborted = true; return null; }
+                foreach (var key in k.allKeys)
+                    if (key.wasPressedThisFrame) return BindingPath(key.path);
+            }
+            Gamepad g = Gamepad.current;
+            if (g != null)
+                foreach (var c in g.allControls)
+                    if (c is ButtonControl b && b.wasPressedThisFrame) return BindingPath(c.path);
+            return null;
+        }
+
+        // "/Keyboard/f5" becomes "<Keyboard>/f5", the form the settings keep.
+        private static string BindingPath(string path)
+        {
+            int slash = path.IndexOf('/', 1);
+            return "<" + path.Substring(1, slash - 1) + ">" + path.Substring(slash);
+        }
+    }
+}
