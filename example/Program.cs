@@ -14,41 +14,51 @@ namespace Example
         public static int Main(string[] args)
         {
             if (args.Length != 1) { Console.Error.WriteLine("usage: dotnet run --project example -- DIR"); return 2; }
-            Directory.CreateDirectory(args[0]);
-            World.Build(Path.GetFullPath(args[0]));
-            World.Add();
-            EngineHost.Frame();
+            Start(args[0]);
             string line;
             while ((line = Console.ReadLine()) != null)
-            {
-                line = line.Trim();
-                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
-                int space = line.IndexOf(' ');
-                string word = space < 0 ? line : line.Substring(0, space);
-                string rest = space < 0 ? "" : line.Substring(space + 1);
-                int frames = 1;
-                switch (word)
-                {
-                    case "quit": return 0;
-                    case "clip": GUIUtility.systemCopyBuffer = rest; break;
-                    case "key":
-                        try { InputHost.Press(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
-                        catch (ArgumentException e) { Console.WriteLine(e.Message); }
-                        break;
-                    case "type": GUIHost.Type(rest); break;
-                    case "click": Click(rest, 0); break;
-                    case "rclick": Click(rest, 1); break;
-                    case "frames": frames = int.Parse(rest, CultureInfo.InvariantCulture); break;
-                    case "screen": Screen(); break;
-                    case "where":
-                        Vector3 at = World.Player.transform.position;
-                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "player at {0:0.##}, {1:0.##}, {2:0.##} on {3}", at.x, at.y, at.z, World.Planet.id));
-                        break;
-                    default: Console.WriteLine("? " + word); frames = 0; break;
-                }
-                for (int i = 0; i < frames; i++) EngineHost.Frame();
-            }
+                if (!Command(line)) break;
             return 0;
+        }
+
+        public static void Start(string dir)
+        {
+            Directory.CreateDirectory(dir);
+            World.Build(Path.GetFullPath(dir));
+            World.Add();
+            EngineHost.Frame();
+        }
+
+        // One command, then its frames; false for quit.
+        public static bool Command(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) return true;
+            int space = line.IndexOf(' ');
+            string word = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? "" : line.Substring(space + 1);
+            int frames = 1;
+            switch (word)
+            {
+                case "quit": return false;
+                case "clip": GUIUtility.systemCopyBuffer = rest; break;
+                case "key":
+                    try { InputHost.Press(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
+                    catch (ArgumentException e) { Console.WriteLine(e.Message); }
+                    break;
+                case "type": GUIHost.Type(rest); break;
+                case "click": Click(rest, 0); break;
+                case "rclick": Click(rest, 1); break;
+                case "frames": frames = int.Parse(rest, CultureInfo.InvariantCulture); break;
+                case "screen": Screen(); break;
+                case "where":
+                    Vector3 at = World.Player.transform.position;
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "player at {0:0.##}, {1:0.##}, {2:0.##} on {3}", at.x, at.y, at.z, World.Planet.id));
+                    break;
+                default: Console.WriteLine("? " + word); frames = 0; break;
+            }
+            for (int i = 0; i < frames; i++) EngineHost.Frame();
+            return true;
         }
 
         // The last-drawn label equal to the text, else the first containing it.

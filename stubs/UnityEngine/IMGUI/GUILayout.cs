@@ -43,7 +43,7 @@ namespace UnityEngine
         public static void BeginArea(Rect screenRect)
         {
             LayoutEntry area = GUILayoutUtility.Next(LayoutKind.Area, 0f, 0f, null);
-            if (GUILayoutUtility.Layout) area.Rect = screenRect;
+            if (GUILayoutUtility.InLayout) area.Rect = screenRect;
             GUILayoutUtility.Open(area);
             GUIUtility.Push(screenRect, Vector2.zero);
         }
@@ -52,7 +52,7 @@ namespace UnityEngine
         {
             LayoutEntry area = GUILayoutUtility.Close(LayoutKind.Area);
             GUIUtility.Pop();
-            if (GUILayoutUtility.Layout && area != null) GUILayoutUtility.Resolve(area.Inner, area.Rect.width, area.Rect.height);
+            if (GUILayoutUtility.InLayout && area != null) GUILayoutUtility.Resolve(area.Inner, area.Rect.width, area.Rect.height);
         }
 
         // A scroll view is one entry in its group; its contents are a vertical group at the view's
@@ -62,7 +62,7 @@ namespace UnityEngine
         {
             LayoutEntry view = GUILayoutUtility.Next(LayoutKind.Scroll, 0f, 0f, options);
             GUILayoutUtility.Open(view);
-            if (!GUILayoutUtility.Layout)
+            if (!GUILayoutUtility.InLayout)
             {
                 // The view cannot scroll past its contents.
                 float maxX = Math.Max(0f, view.Inner.Rect.width - view.Rect.width), maxY = Math.Max(0f, view.ContentHeight - view.Rect.height);
@@ -108,7 +108,7 @@ namespace UnityEngine
 
     public static class GUILayoutUtility
     {
-        internal static bool Layout;
+        internal static bool InLayout;
         private static List<LayoutEntry> entries = new List<LayoutEntry>();     // the layout pass's, in call order
         private static int cursor;
         private static LayoutEntry root, last;
@@ -129,7 +129,7 @@ namespace UnityEngine
 
         internal static void BeginPass(bool layout)
         {
-            Layout = layout;
+            InLayout = layout;
             cursor = 0;
             last = null;
             open.Clear();
@@ -148,7 +148,7 @@ namespace UnityEngine
         // recorded entry at the same position is handed back, or an empty one past the end.
         internal static LayoutEntry Next(LayoutKind kind, float width, float height, GUILayoutOption[] options, GUIStyle style = null, GUIContent content = null)
         {
-            if (!Layout) return last = cursor < entries.Count ? entries[cursor++] : new LayoutEntry(kind);
+            if (!InLayout) return last = cursor < entries.Count ? entries[cursor++] : new LayoutEntry(kind);
             var e = new LayoutEntry(kind) { MinWidth = width, MinHeight = height };
             LayoutEntry parent = open.Peek().Container;
             bool across = parent.Kind == LayoutKind.Horizontal;
