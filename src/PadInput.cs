@@ -74,20 +74,21 @@ namespace CalviRio.PlanetCrafterTeleport
             {
                 if (k.escapeKey.wasPressedThisFrame) { aborted = true; return null; }
                 foreach (var key in k.allKeys)
-                    if (key.wasPressedThisFrame) return BindingPath(key.path);
+                    if (key.wasPressedThisFrame) return Under("<Keyboard>", key.path);
             }
+            // A button is kept under <Gamepad>: a real pad's device name (XInputControllerWindows,
+            // DualSenseGamepadHID) is no layout KeyCheck.IsPad knows, so it would read as a key.
             Gamepad g = Gamepad.current;
             if (g != null)
                 foreach (var c in g.allControls)
-                    if (c is ButtonControl b && b.wasPressedThisFrame) return BindingPath(c.path);
+                    if (c is ButtonControl b && b.wasPressedThisFrame) return Under("<Gamepad>", c.path);
             return null;
         }
 
         // "/Keyboard/f5" becomes "<Keyboard>/f5", the form the settings keep.
-        private static string BindingPath(string path)
+        private static string Under(string layout, string path)
         {
-            int slash = path.IndexOf('/', 1);
-            return "<" + path.Substring(1, slash - 1) + ">" + path.Substring(slash);
+            return layout + path.Substring(path.IndexOf('/', 1));
         }
     }
 }
