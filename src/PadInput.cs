@@ -14,20 +14,35 @@ namespace CalviRio.PlanetCrafterTeleport
     // Reads the keyboard and the controller into one command, and which device was used last.
     internal sealed class PadInput
     {
-        public bool UsingPad { get; private set; }
-        public bool PlayStation { get; private set; }
+        private bool usingPad, playStation;
+        // Read at once, so the press that opened the panel this frame already counts.
+        public bool UsingPad { get { Seen(); return usingPad; } }
+        public bool PlayStation { get { Seen(); return playStation; } }
 
-        // While a field is being typed in, the keys that edit text stay with the field.
-        public Cmd Read(bool typing)
+        // The device with a press this frame becomes the one in use; none keeps the last.
+        private void Seen()
         {
             Gamepad g = Gamepad.current;
             if (g != null && AnyPressed(g))
             {
-                UsingPad = true;
+                usingPad = true;
                 string name = g.displayName ?? "";
-                PlayStation = name.IndexOf("DualShock", StringComparison.OrdinalIgnoreCase) >= 0
+                playStation = name.IndexOf("DualShock", StringComparison.OrdinalIgnoreCase) >= 0
                     || name.IndexOf("DualSense", StringComparison.OrdinalIgnoreCase) >= 0
                     || name.IndexOf("PlayStation", StringComparison.OrdinalIgnoreCase) >= 0;
+                return;
+            }
+            Keyboard k = Keyboard.current;
+            if (k != null && k.anyKey.wasPressedThisFrame) usingPad = false;
+        }
+
+        // While a field is being typed in, the keys that edit text stay with the field.
+        public Cmd Read(bool typing)
+        {
+            Seen();
+            Gamepad g = Gamepad.current;
+            if (g != null && AnyPressed(g))
+            {
                 if (g.buttonSouth.wasPressedThisFrame) return Cmd.Activate;
                 if (g.buttonEast.wasPressedThisFrame) return Cmd.Back;
                 if (g.dpad.up.wasPressedThisFrame) return Cmd.Up;
@@ -41,7 +56,6 @@ namespace CalviRio.PlanetCrafterTeleport
             }
             Keyboard k = Keyboard.current;
             if (k == null || !k.anyKey.wasPressedThisFrame) return Cmd.None;
-            UsingPad = false;
             if (k.escapeKey.wasPressedThisFrame) return Cmd.Back;
             if (k.enterKey.wasPressedThisFrame || k.numpadEnterKey.wasPressedThisFrame) return Cmd.Activate;
             if (k.upArrowKey.wasPressedThisFrame) return Cmd.Up;

@@ -147,14 +147,14 @@ namespace CalviRio.PlanetCrafterTeleport
             // A single | and not ||, so the controller key is polled even when the keyboard key
             // already fired. The same holds for Return below.
             bool panelPressed = panelKey.Pressed(out string panelUsed) | padPanelKey.Pressed(out string padUsed);
-            bool backPressed = backKey.Pressed(out string backUsed) | padBackKey.Pressed(out padUsed);
+            bool backPressed = backKey.Pressed(out string backUsed) | padBackKey.Pressed(out string padBackUsed);
             if (panel.Open)
             {
                 // Return is handled before the panel sees input. In the panel, a Return press
                 // hides the panel and starts the return.
                 if (backPressed)
                 {
-                    Logger.LogInfo("Return pressed in the panel (" + backUsed + ").");
+                    Logger.LogInfo("Return pressed in the panel (" + (backUsed ?? padBackUsed) + ").");
                     GoBack(true);
                     return;
                 }
@@ -179,14 +179,14 @@ namespace CalviRio.PlanetCrafterTeleport
             if (backPressed)
             {
                 if (!Application.isFocused) return;
-                Logger.LogInfo("Return pressed (" + backUsed + ").");
+                Logger.LogInfo("Return pressed (" + (backUsed ?? padBackUsed) + ").");
                 GoBack(false);
                 return;
             }
             if (panelPressed)
             {
                 if (!Application.isFocused) return;
-                Logger.LogInfo("Panel key pressed (" + panelUsed + ").");
+                Logger.LogInfo("Panel key pressed (" + (panelUsed ?? padUsed) + ").");
                 OpenPanel(null, null, false);
                 return;
             }

@@ -58,8 +58,10 @@ namespace CalviRio.PlanetCrafterTeleport
         // show places that are not there.
         public static PoiWorld Read(byte[] deflated)
         {
-            Dictionary<string, object> o = MiniJson.O(MiniJson.Parse(
-                new UTF8Encoding(false, true).GetString(SpotSet.Inflate(deflated, 4 * 1024 * 1024))));
+            string text;
+            try { text = new UTF8Encoding(false, true).GetString(SpotSet.Inflate(deflated, 4 * 1024 * 1024)); }
+            catch (DecoderFallbackException e) { throw new FormatException("a places list that is not UTF-8", e); }
+            Dictionary<string, object> o = MiniJson.O(MiniJson.Parse(text));
             if (o == null || MiniJson.N(MiniJson.Get(o, "v"), double.NaN) != 1) throw new FormatException("not a v1 places list");
             var pw = new PoiWorld
             {

@@ -86,7 +86,7 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
                 Settings(game.Do("frames 30"), "Behaviour").Do(Down, Down, Down, Down, Down, Enter, "frames 2", Down, Enter, "frames 2");
                 Assert.True(game.Logged("[sound] pritavia-ok"));
                 int opened = game.Log.Count(l => l.Contains("Panel opened"));
-                game.Do("click Back to Places", "frames 2", "click Prime 0, 0", "frames 60");
+                game.Do("click Back to Places", "frames 2", "click Near Crashed Ranch", "frames 60");
                 Assert.Equal(0f, game.At.x, 2);
                 Assert.Equal(opened + 1, game.Log.Count(l => l.Contains("Panel opened")));
                 game.Do("click Settings", "frames 2", "click Behaviour", "frames 2", "click Selects it", "frames 2",
@@ -116,7 +116,7 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
                 Assert.Contains("Key Return: <Keyboard>/f10", game.Clip);
                 Assert.Contains("1 saves, 1 places", game.Clip);
                 Assert.Contains("Recent refusals/failures: land.noRoom @", game.Clip);
-                Assert.DoesNotContain("Prime 0, 0", game.Clip);
+                Assert.DoesNotContain("Near Crashed Ranch", game.Clip);
                 Assert.DoesNotContain("100, 5, 100", game.Clip);
                 Assert.True(game.Logged("[open] https://calvirio.example/planet-crafter-map/"));
             }
