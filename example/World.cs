@@ -60,6 +60,8 @@ namespace Example
             body.AddComponent<PlayerCanAct>();
             body.AddComponent<PlayerInputDispatcher>().inputMap = input;
             Player = body.AddComponent<PlayerMainController>();
+            // Off the origin, which the panel reads as no player at all.
+            body.transform.position = new Vector3(10f, 0f, 10f);
             players.activePlayer = Player;
 
             Box("Ground", new Vector3(0f, -5f, 0f), new Vector3(10000f, 10f, 10000f));

@@ -124,7 +124,7 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
                 Managers.GetManager<PlanetLoader>().planet = null;
                 Assert.True(game.Do(F7, "frames 10").Shows("Load into your world first. You have not moved."));
                 Managers.GetManager<PlanetLoader>().planet = World.Planet;
-                Assert.Equal(Vector3.zero, game.At);
+                Assert.Equal(new Vector3(10f, 0f, 10f), game.At);
                 // No one /tp line: the paste box, with the empty-clipboard note or the line and its fault.
                 Assert.True(game.Do("clip ", F7, "frames 10").Shows("Your clipboard is empty."));
                 game.Do("click Close", "frames 3", "clip /tp 785 31", F7, "frames 10");
