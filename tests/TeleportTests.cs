@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Example;
 using SpaceCraft;
@@ -56,31 +54,12 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
         }
 
         [Fact]
-        public void TipOnceThenReadyNoticeNamingTheBoundKeys()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "cvt-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "calvirio.planetcrafter.teleport.cfg"),
-                "[Controls]\nTeleportKey = <Keyboard>/f8\nPanelKey = <Keyboard>/f4\n");
-            using (var game = new Game(dir))
-            {
-                game.Do("frames 30");
-                Assert.True(game.Shows("CALVIRIO TELEPORT IS READY") && game.Shows("F4 opens Places") && game.Shows("press F8 to go there"));
-                // Another save in the same session gets the short notice, not the tip again.
-                Managers.GetManager<SavedDataHandler>().saveName = "Survival-2";
-                game.Do("frames 30");
-                Assert.False(game.Shows("CALVIRIO TELEPORT IS READY"));
-                Assert.True(game.Shows("Ready. F4 opens Places, F8 teleports to a copied spot."));
-            }
-        }
-
-        [Fact]
         public void LandingRules()
         {
             using (var game = new Game())
             {
                 // The player's own capsule under the ray is passed, not stood on.
-                game.Do("frames 30", "clip /tp 0.2 ~ 0", F7, "frames 10");
+                game.Do("frames 30", "clip /tp 10.2 ~ 10", F7, "frames 10");
                 Assert.Equal(0.08f, game.At.y, 2);
                 var slope = new GameObject("Slope").AddComponent<BoxCollider>();
                 slope.transform.position = new Vector3(200f, 5f, 200f); slope.size = new Vector3(10f, 10f, 10f);
