@@ -96,14 +96,12 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
         }
 
         [Fact]
-        public void SaveHereAndReturnAreNamedAfterNearbyPlaces()
+        public void ReturnIsNamedAfterTheMapPlaceItLeft()
         {
+            // Save here's "Near …" name is the panel's own test; this is the Return spot's name.
             using var game = new Game();
-            game.Do("frames 30", "clip /tp 50 ~ 60", F7, "frames 30").Open().Do("click Save here", F2);
-            Assert.True(game.Shows("Saved “Near Crashed Ranch”."));
-            game.Do("key <Keyboard>/f3", "frames 5", "clip /tp 45 ~ 28", F7, "frames 30", "clip /tp 300 ~ -100", F7, "frames 30")
-                .Open().Do("click Save here", F2);
-            Assert.True(game.Shows("Return to Crashed Ranch") && game.Shows("Saved “Prime 300, -100”."));
+            game.Do("frames 30", "clip /tp 45 ~ 28", F7, "frames 30", "clip /tp 300 ~ -100", F7, "frames 30").Open();
+            Assert.True(game.Shows("Return to Crashed Ranch"));
         }
 
         [Fact]

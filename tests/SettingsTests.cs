@@ -74,7 +74,7 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
         }
 
         [Fact]
-        public void BehaviourRowClickReopenSoundsTipAndRestore()
+        public void BehaviourCloseAfterReopensSoundsTipAndRestore()
         {
             using (var game = new Game())
             {
@@ -89,15 +89,12 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
                 game.Do("click Back to Places", "frames 2", "click Near Crashed Ranch", "frames 60");
                 Assert.Equal(10f, game.At.x, 2);
                 Assert.Equal(opened + 1, game.Log.Count(l => l.Contains("Panel opened")));
-                game.Do("click Settings", "frames 2", "click Behaviour", "frames 2", "click Selects it", "frames 2",
-                    "click Back to Places", "frames 2", "click 100, ~, 100", "frames 30");
-                Assert.Equal(10f, game.At.x, 2);
                 game.Do("key <Keyboard>/f3", "frames 2", "clip /tp 100 5 100", "key <Keyboard>/f7", "frames 30");
                 Assert.True(game.Logged("[sound] pritavia-no"));
                 Settings(game, "Behaviour").Do("click Show the first-run tip again", "frames 3");
                 Assert.True(game.Shows("CALVIRIO TELEPORT IS READY"));
                 Settings(game, "Behaviour").Do("click Restore behaviour defaults", "frames 2");
-                Assert.True(game.Shows("Behaviour: 3 settings back to their defaults."));
+                Assert.True(game.Shows("Behaviour: 2 settings back to their defaults."));
             }
         }
 
