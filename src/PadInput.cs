@@ -1,4 +1,5 @@
 using System;
+using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 
@@ -14,16 +15,21 @@ namespace CalviRio.PlanetCrafterTeleport
     // Reads the keyboard and the controller into one command, and which device was used last.
     internal sealed class PadInput
     {
-        private bool usingPad, playStation;
+        private bool usingPad, playStation, padNow;
+        private int seenFrame = -1;
         // Read at once, so the press that opened the panel this frame already counts.
         public bool UsingPad { get { Seen(); return usingPad; } }
         public bool PlayStation { get { Seen(); return playStation; } }
 
-        // The device with a press this frame becomes the one in use; none keeps the last.
+        // The device with a press this frame becomes the one in use; none keeps the last. Looked
+        // at once a frame: the panel asks on every control it draws.
         private void Seen()
         {
+            if (seenFrame == Time.frameCount) return;
+            seenFrame = Time.frameCount;
             Gamepad g = Gamepad.current;
-            if (g != null && AnyPressed(g))
+            padNow = g != null && AnyPressed(g);
+            if (padNow)
             {
                 usingPad = true;
                 string name = g.displayName ?? "";
@@ -41,7 +47,7 @@ namespace CalviRio.PlanetCrafterTeleport
         {
             Seen();
             Gamepad g = Gamepad.current;
-            if (g != null && AnyPressed(g))
+            if (padNow)
             {
                 if (g.buttonSouth.wasPressedThisFrame) return Cmd.Activate;
                 if (g.buttonEast.wasPressedThisFrame) return Cmd.Back;

@@ -619,7 +619,7 @@ namespace CalviRio.PlanetCrafterTeleport
             return store;
         }
 
-        static bool Usable(double v)
+        internal static bool Usable(double v)
         {
             return !double.IsNaN(v) && !double.IsInfinity(v) && Math.Abs(v) <= CoordMax;
         }

@@ -129,7 +129,7 @@ namespace CalviRio.PlanetCrafterTeleport
             for (int i = 0; i < 3; i++)
             {
                 double d = MiniJson.N(a[i], double.NaN);
-                if (double.IsNaN(d) || double.IsInfinity(d) || Math.Abs(d) > PlaceStore.CoordMax) return null;
+                if (!PlaceStore.Usable(d)) return null;
                 v[i] = (float)d;
             }
             return v;

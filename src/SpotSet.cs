@@ -153,7 +153,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 var row = MiniJson.O(item);
                 double x = MiniJson.N(MiniJson.Get(row, "x"), double.NaN);
                 double z = MiniJson.N(MiniJson.Get(row, "z"), double.NaN);
-                if (row == null || !Usable(x) || !Usable(z)) { spots.Clear(); why = L.T("link.damaged"); return false; }
+                if (row == null || !PlaceStore.Usable(x) || !PlaceStore.Usable(z)) { spots.Clear(); why = L.T("link.damaged"); return false; }
                 string name = Clean(MiniJson.S(MiniJson.Get(row, "n"), ""), PlaceStore.NameMax);
                 spots.Add(new MapSpot
                 {
@@ -169,11 +169,6 @@ namespace CalviRio.PlanetCrafterTeleport
             if (spots.Count == 0) { why = L.T("link.noSpots"); return false; }
             label = Clean(MiniJson.S(MiniJson.Get(root, "label"), ""), PlaceStore.NameMax);
             return true;
-        }
-
-        private static bool Usable(double v)
-        {
-            return !double.IsNaN(v) && !double.IsInfinity(v) && Math.Abs(v) <= PlaceStore.CoordMax;
         }
     }
 }
