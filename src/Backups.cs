@@ -12,11 +12,12 @@ namespace CalviRio.PlanetCrafterTeleport
     {
         public const int Keep = 10;
         /// <summary>
-        /// Group 1 is the stamp, group 2 the optional same-second counter and group 3 the slug.
+        /// Group 1 is the stamp, group 2 the optional same-second counter (at most nine digits, so
+        /// it fits an int; a longer run is the slug's) and group 3 the slug.
         /// Take must write names this accepts, because a name it rejects is neither listed nor
         /// pruned.
         /// </summary>
-        private static readonly Regex Name = new Regex(@"^places-(\d{8}-\d{6})(?:-(\d+))?-([a-z0-9-]+)\.json$", RegexOptions.CultureInvariant);
+        private static readonly Regex Name = new Regex(@"^places-(\d{8}-\d{6})(?:-(\d{1,9}))?-([a-z0-9-]+)\.json$", RegexOptions.CultureInvariant);
 
         private readonly string dir;
         private readonly Func<DateTime> now;
@@ -50,7 +51,9 @@ namespace CalviRio.PlanetCrafterTeleport
                 Directory.CreateDirectory(dir);
                 string stamp = now().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
                 string slug = Slug(reason);
-                path = Path.Combine(dir, "places-" + stamp + "-" + slug + ".json");
+                // A slug that starts with a digit always carries the counter, 1 for the first copy,
+                // so List never reads the slug's digits as the counter.
+                path = Path.Combine(dir, "places-" + stamp + (char.IsDigit(slug[0]) ? "-1-" : "-") + slug + ".json");
                 // A second copy in the same second becomes places-<stamp>-2-<slug>.json, a third
                 // -3, and so on.
                 for (int n = 2; File.Exists(path); n++) path = Path.Combine(dir, "places-" + stamp + "-" + n + "-" + slug + ".json");

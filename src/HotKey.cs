@@ -14,12 +14,14 @@ namespace CalviRio.PlanetCrafterTeleport
         private readonly string name;
         private InputAction action;
         private bool logged;
+        private readonly EventHandler rebind;
 
         public HotKey(string name, ConfigEntry<string> path, ManualLogSource log)
         {
             this.name = name; this.path = path; this.log = log;
-            // Each change of the setting rebinds at once.
-            path.SettingChanged += delegate { Bind(); };
+            // Each change of the setting rebinds at once, until Dispose lets go of the setting.
+            rebind = delegate { Bind(); };
+            path.SettingChanged += rebind;
             Bind();
         }
 
@@ -77,6 +79,6 @@ namespace CalviRio.PlanetCrafterTeleport
             return false;
         }
 
-        public void Dispose() { if (action != null) { action.Disable(); action.Dispose(); } action = null; }
+        public void Dispose() { path.SettingChanged -= rebind; if (action != null) { action.Disable(); action.Dispose(); } action = null; }
     }
 }

@@ -1621,7 +1621,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 if (action != ActPlaces && action != ActTeleport)
                 {
                     GUILayout.Space(theme.Px(6));
-                    Button("c:" + action + ":clear", L.T("bind.clear"), Icon.Close, 0, () => { host.SetBinding(a, ""); Say(L.T("bind.cleared", ActionName(a))); },
+                    Button("c:" + action + ":clear", L.T("bind.clear"), Icon.Close, 0, () => { string err = host.SetBinding(a, ""); if (err != null) { Say(err, true); host.Sound(false); return; } Say(L.T("bind.cleared", ActionName(a))); },
                         -1, !KeyCheck.Empty(host.Binding(action)));
                 }
                 GUILayout.EndHorizontal();

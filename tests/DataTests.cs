@@ -89,6 +89,11 @@ namespace CalviRio.PlanetCrafterTeleport.Tests
                 Assert.True(game.Shows("Restored the backup from") && game.Shows("1 saves, 1 places"));
                 Assert.Single(Prime(game).Saved);
                 Assert.True(BackedUp(game, "before-restore"));
+
+                // A reason that starts with digits keeps them: they are not read as the same-second counter.
+                var backups = new Backups(Sub(game, "more"), () => new DateTime(2026, 1, 2, 3, 4, 5));
+                foreach (string why in new[] { "2 places moved", "12345678901 moved" }) Assert.Null(backups.Take("{}", why, out _));
+                Assert.Equal(new[] { "2-places-moved", "12345678901-moved" }, backups.List().Select(b => b.Reason));
             }
         }
 
