@@ -400,7 +400,7 @@ namespace CalviRio.PlanetCrafterTeleport
                     byte[] zipped = new byte[s.Length];
                     for (int got = 0; got < zipped.Length;) { int n = s.Read(zipped, got, zipped.Length - got); if (n <= 0) break; got += n; }
                     foundSet = FoundSet.Read(zipped);
-                    log.LogInfo("Found list: " + foundSet.Ids.Count + " pins over " + foundSet.Worlds.Count + " planets (map " + foundSet.Map.Substring(0, 9) + ", hash " + foundSet.Hash + ").");
+                    log.LogInfo("Found list: " + foundSet.Ids.Count + " pins over " + foundSet.Worlds.Count + " planets (map " + foundSet.Map.Substring(0, PoiWorld.MapMin) + ", hash " + foundSet.Hash + ").");
                 }
             }
             catch (Exception e) { log.LogWarning("Found list unreadable: " + e.GetType().Name); }
@@ -428,7 +428,7 @@ namespace CalviRio.PlanetCrafterTeleport
                             got += n;
                         }
                         pw = PoiWorld.Read(zipped);
-                        log.LogInfo("Places: " + w + " has " + pw.Pins.Count + " POIs (map " + pw.Map.Substring(0, 9) + ", build " + pw.Build + ").");
+                        log.LogInfo("Places: " + w + " has " + pw.Pins.Count + " POIs (map " + pw.Map.Substring(0, PoiWorld.MapMin) + ", build " + pw.Build + ").");
                     }
                 }
             }
@@ -1174,7 +1174,7 @@ namespace CalviRio.PlanetCrafterTeleport
         private void NoteBox(Rect r, string had)
         {
             Rect fr = new Rect(r.x, r.y + theme.Px(2), r.width, theme.Field.fixedHeight);
-            noteText = FieldAt(fr, "ne:field", noteText, 80, L.T("note.placeholder"));
+            noteText = FieldAt(fr, "ne:field", noteText, PlaceStore.NoteMax, L.T("note.placeholder"));
 
             float y = fr.yMax + theme.Px(6), x = r.x, bh = theme.Px(26);
             string[] presets = { L.T("note.preset.later"), L.T("note.preset.locked") };
@@ -1296,8 +1296,8 @@ namespace CalviRio.PlanetCrafterTeleport
                 case RowKind.More:
                     GUILayout.BeginHorizontal();
                     GUILayout.Space(theme.Px(row.InFound ? 42 : 30));
-                    if (row.InFound) Button("fm:" + pw.Cats[row.Cat].Key, L.T("tree.more", Math.Min(25, row.Left), row.Left), null, 3, () => tree.ShowMoreFound(pw, row.Cat), -1);
-                    else Button("m:" + pw.Cats[row.Cat].Key, L.T("tree.more", Math.Min(25, row.Left), row.Left), null, 3, () => tree.ShowMore(pw, row.Cat), -1);
+                    if (row.InFound) Button("fm:" + pw.Cats[row.Cat].Key, L.T("tree.more", Math.Min(PlacesTree.LayerMore, row.Left), row.Left), null, 3, () => tree.ShowMoreFound(pw, row.Cat), -1);
+                    else Button("m:" + pw.Cats[row.Cat].Key, L.T("tree.more", Math.Min(PlacesTree.LayerMore, row.Left), row.Left), null, 3, () => tree.ShowMore(pw, row.Cat), -1);
                     GUILayout.EndHorizontal();
                     break;
                 default:
@@ -1871,7 +1871,7 @@ namespace CalviRio.PlanetCrafterTeleport
         private void DrawRename()
         {
             DialogTitle(L.T("rename.title"), null);
-            rename = Field("d:renamefield", rename, 60, L.T("rename.placeholder"));
+            rename = Field("d:renamefield", rename, PlaceStore.NameMax, L.T("rename.placeholder"));
             TypingNote();
             GUILayout.Space(theme.Px(10));
             GUILayout.BeginHorizontal();
@@ -2036,7 +2036,7 @@ namespace CalviRio.PlanetCrafterTeleport
 
         private void DrawBackups()
         {
-            DialogTitle(L.T("bk.title"), L.T("bk.body", 10));
+            DialogTitle(L.T("bk.title"), L.T("bk.body", Backups.Keep));
             if (backupList.Count == 0) LayoutText(L.T("bk.none"), theme.SmallWrap, false);
             for (int i = 0; i < backupList.Count; i++)
             {

@@ -52,14 +52,14 @@ namespace CalviRio.PlanetCrafterTeleport
             }
             // Set only when the text parsed, so it stays null after an unreadable file.
             LastText = text;
-            // 4 is the newest schema this code writes. A newer file is still returned for reading,
-            // but every Save this session is refused.
-            if (store.ReadVersion > 4)
+            // FileVersion is the newest schema this code writes. A newer file is still returned for
+            // reading, but every Save this session is refused.
+            if (store.ReadVersion > PlaceStore.FileVersion)
             {
                 // A file newer than this version: the next save could lose what it holds.
                 blocked = L.T("file.newerWhy");
                 Note = L.T("file.newer");
-                log("Places file is schema v" + store.ReadVersion + ", newer than this version's v" + 4 + ": read only, nothing written this session.");
+                log("Places file is schema v" + store.ReadVersion + ", newer than this version's v" + PlaceStore.FileVersion + ": read only, nothing written this session.");
             }
             else if (store.Unreadable > 0)
             {

@@ -463,7 +463,7 @@ namespace CalviRio.PlanetCrafterTeleport
             // The first write of an old file is a migration, so it is copied first into the rolling
             // backups; a failed copy keeps the old file untouched and blocks writing all session,
             // because saving in the meantime would overwrite the only copy.
-            if (file.LastText != null && store.ReadVersion < 4)
+            if (file.LastText != null && store.ReadVersion < PlaceStore.FileVersion)
             {
                 string err, made;
                 err = backups.Take(file.LastText, "before-migration", out made);
@@ -474,7 +474,7 @@ namespace CalviRio.PlanetCrafterTeleport
                     log("Migration backup failed (" + err + "): nothing will be written this session.");
                 }
                 else log("Places file v" + store.ReadVersion + " backed up before its first v"
-                    + 4 + " write: " + Path.GetFileName(made));
+                    + PlaceStore.FileVersion + " write: " + Path.GetFileName(made));
             }
         }
 
@@ -580,8 +580,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 log("Backup unreadable (" + e.GetType().Name + ").");
                 return L.T("lib.backupUnreadable");
             }
-            // 4 is the same format version that Ensure checks against; the two must stay in step.
-            if (loaded.ReadVersion > 4) return L.T("lib.backupNewer");
+            if (loaded.ReadVersion > PlaceStore.FileVersion) return L.T("lib.backupNewer");
             var made = Backup("before-restore");
             if (made != null) return made;
             // The store is replaced only after the current one is backed up.

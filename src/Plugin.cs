@@ -11,7 +11,7 @@ using UnityEngine.InputSystem;
 namespace CalviRio.PlanetCrafterTeleport
 {
     /// <summary>
-    /// The version here must match Version and the Mod line in Diagnostics.
+    /// The version here must match Version.
     /// </summary>
     [BepInPlugin("calvirio.planetcrafter.teleport", "CalviRio Teleport", "0.3.3")]
     public sealed class Plugin : BaseUnityPlugin, IPanelHost
@@ -394,7 +394,7 @@ namespace CalviRio.PlanetCrafterTeleport
         {
             var facts = new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("Mod", "CalviRio Teleport 0.3.3"),
+                new KeyValuePair<string, string>("Mod", "CalviRio Teleport " + Version),
                 new KeyValuePair<string, string>("Game", Application.version + " (tested build 26411416 / v2.104)"),
                 new KeyValuePair<string, string>("Unity", Application.unityVersion),
                 new KeyValuePair<string, string>("BepInEx", typeof(BaseUnityPlugin).Assembly.GetName().Version.ToString()),
