@@ -18,7 +18,7 @@ namespace CalviRio.PlanetCrafterTeleport
             if (string.IsNullOrEmpty(messageId) || !L.Has(messageId)) return;
             // Seconds are rounded to even at halves. For example, 12.6 gives "@13s" and 12.5 gives
             // "@12s".
-            recent.Add(messageId + " @" + Math.Round((double)atSeconds) + "s");
+            recent.Add(messageId + " @" + Math.Round(atSeconds) + "s");
             // Beyond Keep, the oldest entry is dropped.
             if (recent.Count > Keep) recent.RemoveAt(0);
         }

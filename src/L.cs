@@ -499,6 +499,6 @@ namespace CalviRio.PlanetCrafterTeleport
         }
 
         /// <summary>Every id in the catalogue.</summary>
-        public static System.Collections.Generic.IEnumerable<string> Ids => En.Keys;
+        public static IEnumerable<string> Ids => En.Keys;
     }
 }

@@ -490,13 +490,13 @@ namespace CalviRio.PlanetCrafterTeleport
             string url;
             if (selPoi != null) url = MapUrl + "#pin=" + selPoi.Id;
             else if (selPlace != null && !string.IsNullOrEmpty(selPlace.Pin) && (PoisFor(world)?.ById.ContainsKey(selPlace.Pin)) == true) url = MapUrl + "#pin=" + selPlace.Pin;
-            else if (selPlace != null) url = MapUrl + "#spot=" + Math.Round((double)selPlace.X) + "," + Math.Round((double)selPlace.Z) + "," + Uri.EscapeDataString(selPlace.Name) + ",," + world;
+            else if (selPlace != null) url = MapUrl + "#spot=" + Math.Round(selPlace.X) + "," + Math.Round(selPlace.Z) + "," + Uri.EscapeDataString(selPlace.Name) + ",," + world;
             else
             {
                 PlayerMainController p = hold.Player;
                 if (p == null || !p) return;
                 Vector3 at = p.transform.position;
-                url = MapUrl + "#spot=" + Math.Round((double)at.x) + "," + Math.Round((double)at.z) + "," + Uri.EscapeDataString(L.T("map.youWereHere")) + ",," + world;
+                url = MapUrl + "#spot=" + Math.Round(at.x) + "," + Math.Round(at.z) + "," + Uri.EscapeDataString(L.T("map.youWereHere")) + ",," + world;
             }
             try { Application.OpenURL(url); Say(L.T("map.opened")); }
             catch (Exception e) { log.LogWarning("Browser did not open: " + e.GetType().Name); Say(L.T("map.failed"), true); }
@@ -627,9 +627,8 @@ namespace CalviRio.PlanetCrafterTeleport
                 searchUsed = search ?? "";
             }
 
-            float S = theme.S;
             float edge = theme.Px(16);
-            float width = Mathf.Min(Mathf.Round(360f * S), Screen.width - edge * 2);
+            float width = Mathf.Min(Mathf.Round(360f * theme.S), Screen.width - edge * 2);
             // The panel slides in from its screen edge, easing out as it arrives.
             float eased = 1f - (1f - slide) * (1f - slide);
             float pull = (1f - eased) * (width + edge);
@@ -1724,7 +1723,7 @@ namespace CalviRio.PlanetCrafterTeleport
             Toggle("d:withSettings", L.T("data.withSettings"), L.T("data.withSettingsNote"), exportSettings, () => exportSettings = !exportSettings);
             Button("d:export", L.T("data.export"), Icon.Save, 1, () =>
             {
-                string path; string err = Lib.Export(host.Version, exportSettings, out path);
+                string err = Lib.Export(host.Version, exportSettings, out string path);
                 if (err != null) { Say(err, true); host.Sound(false); return; }
                 Say(L.T("data.exported", Path.GetFileName(path))); host.Sound(true);
             });
@@ -1997,7 +1996,7 @@ namespace CalviRio.PlanetCrafterTeleport
             // Merge adds; replace asks first.
             Button("d:merge", L.T("prev.merge", dest), Icon.Check, 1, () =>
             {
-                string err; int settings; err = Lib.Import(plan, false, importFile, importSettings, out settings);
+                string err = Lib.Import(plan, false, importFile, importSettings, out int settings);
                 CloseDialog();
                 if (err != null) { Say(err, true); host.Sound(false); return; }
                 Say(L.N("prev.merged", plan.Additions.Count, dest) + (settings > 0 ? " " + L.N("prev.settingsTaken", settings) : "")); host.Sound(true);
@@ -2007,7 +2006,7 @@ namespace CalviRio.PlanetCrafterTeleport
             {
                 var p = plan; var f = importFile; bool st = importSettings;
                 Confirm(L.T("prev.replaceTitle", dest), L.T("prev.replaceBody", dest, p.SourceSave, p.TheirPlaces, p.TheirFound), L.T("prev.replaceYes"), true,
-                    () => { string err; int settings; err = Lib.Import(p, true, f, st, out settings); if (err != null) { Say(err, true); host.Sound(false); return; } selPlace = null; Say(L.T("prev.replaced", dest)); host.Sound(true); });
+                    () => { string err = Lib.Import(p, true, f, st, out _); if (err != null) { Say(err, true); host.Sound(false); return; } selPlace = null; Say(L.T("prev.replaced", dest)); host.Sound(true); });
             });
             GUILayout.Space(theme.Px(6));
             Button("d:cancel", L.T("dlg.cancel"), null, 0, CloseDialog);
@@ -2043,7 +2042,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 BackupInfo b = backupList[i];
                 string when = b.When.ToString("d MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                 Button("d:bk:" + i, when, Icon.Clock, 0, () => Confirm(L.T("bk.confirm", when), L.T("bk.confirmBody", Reason(b.Reason)), L.T("bk.yes"), false,
-                    () => { string err, made; err = Lib.Restore(b, out made); if (err != null) { Say(err, true); host.Sound(false); return; } selPlace = null; selPoi = null; Say(L.T("bk.done", when, made)); host.Sound(true); }),
+                    () => { string err = Lib.Restore(b, out string made); if (err != null) { Say(err, true); host.Sound(false); return; } selPlace = null; selPoi = null; Say(L.T("bk.done", when, made)); host.Sound(true); }),
                     -1, true, Reason(b.Reason));
                 GUILayout.Space(theme.Px(4));
             }

@@ -118,7 +118,7 @@ namespace CalviRio.PlanetCrafterTeleport
 
         // The actions the player's movement and window input come from: the player's own input map
         // and the window handler's gamepad map.
-        private System.Collections.Generic.IEnumerable<InputActionAsset> GameInputAssets()
+        private IEnumerable<InputActionAsset> GameInputAssets()
         {
             var found = new List<InputActionAsset>();
             try
@@ -465,8 +465,7 @@ namespace CalviRio.PlanetCrafterTeleport
             // because saving in the meantime would overwrite the only copy.
             if (file.LastText != null && store.ReadVersion < PlaceStore.FileVersion)
             {
-                string err, made;
-                err = backups.Take(file.LastText, "before-migration", out made);
+                string err = backups.Take(file.LastText, "before-migration", out string made);
                 if (err != null)
                 {
                     blocked = L.T("lib.migrationBackupFailed", err);
@@ -559,9 +558,8 @@ namespace CalviRio.PlanetCrafterTeleport
         private string Backup(string reason)
         {
             Ensure();
-            string err, made;
             // Snapshots the store in memory, unsaved changes included, not the file on disk.
-            err = backups.Take(store.ToJson(), reason, out made);
+            string err = backups.Take(store.ToJson(), reason, out _);
             return err != null ? L.T("lib.backupFailed", err) : null;
         }
 

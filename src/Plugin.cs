@@ -165,7 +165,7 @@ namespace CalviRio.PlanetCrafterTeleport
             }
             // The world and save are checked only every 30 frames. The ready notice appears only
             // on the check where the bound save actually changes.
-            if (Time.frameCount % 30 == 0 && TryContext(out _, out _, out string readyBlocked))
+            if (Time.frameCount % 30 == 0 && TryContext(out _, out _, out _))
             {
                 string said = BindSave(out bool changed);
                 if (changed)

@@ -50,8 +50,7 @@ namespace CalviRio.PlanetCrafterTeleport
 
         public static bool TryResolve(PlayerMainController player, TeleportRequest request, out Vector3 destination, out string reason)
         {
-            LandingProbe discarded;
-            return TryResolve(player, request, out destination, out reason, out discarded);
+            return TryResolve(player, request, out destination, out reason, out _);
         }
 
         /// <summary>

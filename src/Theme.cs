@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace CalviRio.PlanetCrafterTeleport
 {
@@ -186,10 +185,9 @@ namespace CalviRio.PlanetCrafterTeleport
             if (file == null) return null;
             // The 2x2 size is replaced by the decoded image's size.
             var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = ProtectedHide, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
-            var tex = t;
             // Returns null if the bytes are not a decodable image.
-            if (!ImageConversion.LoadImage(tex, file)) return null;
-            return tex;
+            if (!ImageConversion.LoadImage(t, file)) return null;
+            return t;
         }
 
         public Texture2D Mark { get { return mark != null ? mark : (mark = Png("mark.png")); } }
