@@ -22,7 +22,7 @@ namespace CalviRio.PlanetCrafterTeleport
         public string Key = "", Url = "", Map = "", Hash = "";
         public readonly List<string> Worlds = new List<string>();
         public readonly List<string> Ids = new List<string>();
-        public readonly List<int> W = new List<int>();
+        public readonly List<int> WorldIndex = new List<int>();
 
         public static bool LooksLikeLink(string text)
         { return text != null && text.IndexOf("foundset=", StringComparison.Ordinal) >= 0; }
@@ -41,11 +41,11 @@ namespace CalviRio.PlanetCrafterTeleport
             };
             foreach (object v in MiniJson.A(MiniJson.Get(o, "worlds")) ?? new List<object>()) s.Worlds.Add(MiniJson.S(v, ""));
             foreach (object v in MiniJson.A(MiniJson.Get(o, "ids")) ?? new List<object>()) s.Ids.Add(MiniJson.S(v, ""));
-            // Each entry of W is the index of its id's planet in Worlds, and it must lie within
-            // Worlds.
-            foreach (object v in MiniJson.A(MiniJson.Get(o, "w")) ?? new List<object>()) s.W.Add((int)MiniJson.N(v, double.NaN));
-            if (s.Ids.Count == 0 || s.W.Count != s.Ids.Count
-                || s.W.Exists(delegate(int i) { return i < 0 || i >= s.Worlds.Count; })) throw new FormatException("a found set without its planets");
+            // Each entry of WorldIndex is the index of its id's planet in Worlds, and it must lie
+            // within Worlds.
+            foreach (object v in MiniJson.A(MiniJson.Get(o, "w")) ?? new List<object>()) s.WorldIndex.Add((int)MiniJson.N(v, double.NaN));
+            if (s.Ids.Count == 0 || s.WorldIndex.Count != s.Ids.Count
+                || s.WorldIndex.Exists(delegate(int i) { return i < 0 || i >= s.Worlds.Count; })) throw new FormatException("a found set without its planets");
             // A list whose ids do not give its hash is refused.
             if (HashOf(s.Ids) != s.Hash) throw new FormatException("the packed hash is not the hash of the packed ids");
             return s;

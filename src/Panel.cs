@@ -342,7 +342,7 @@ namespace CalviRio.PlanetCrafterTeleport
             int added = 0; var perWorld = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (int i in idxs)
             {
-                string w = fs.Worlds[fs.W[i]];
+                string w = fs.Worlds[fs.WorldIndex[i]];
                 if (Store.For(w).Visited.Add(fs.Ids[i]))
                 { added++; int c; perWorld[w] = perWorld.TryGetValue(w, out c) ? c + 1 : 1; }
             }
@@ -378,7 +378,7 @@ namespace CalviRio.PlanetCrafterTeleport
             FoundSet fs = Found();
             if (fs == null) { Say(L.T("found.cantWrite"), true); return; }
             int n = 0;
-            string link = fs.LinkOf(i => { bool f = Store.For(fs.Worlds[fs.W[i]]).Visited.Contains(fs.Ids[i]); if (f) n++; return f; });
+            string link = fs.LinkOf(i => { bool f = Store.For(fs.Worlds[fs.WorldIndex[i]]).Visited.Contains(fs.Ids[i]); if (f) n++; return f; });
             try { GUIUtility.systemCopyBuffer = link; }
             catch (Exception e) { log.LogWarning("Clipboard unavailable: " + e.GetType().Name); Say(L.T("clip.refused"), true); return; }
             Say(n == 0 ? L.T("found.copiedNone") : L.N("found.copied", n));

@@ -121,8 +121,8 @@ internal sealed class PlacesTree
         string q = (find ?? "").Trim();
         if (q.Length > 0)
         {
-            var fnd = pw.Query(null, q, x, z, FindMax, found, out int fndN, ByName);   // 未找到组
-            foreach (var p in fnd)
+            var unfound = pw.Query(null, q, x, z, FindMax, found, out int unfoundN, ByName);   // 未找到组
+            foreach (var p in unfound)
                 rows.Add(new TreeRow { Kind = RowKind.Place, Depth = 0, Cat = p.Cat, Group = pw.Cats[p.Cat].Group, Poi = p });
             int gotN = 0;
             var got = showFoundSet ? pw.Query(null, q, x, z, FindMax, null, out gotN, ByName, found)
@@ -130,10 +130,10 @@ internal sealed class PlacesTree
             // The "no match" note appears only when both groups are empty. Otherwise the
             // truncation note covers just the not-found group, and the found group gets its own
             // note below.
-            if (fnd.Count == 0 && got.Count == 0)
+            if (unfound.Count == 0 && got.Count == 0)
                 rows.Add(new TreeRow { Kind = RowKind.Note, Text = L.T("tree.noMatch") });
-            else if (fndN > fnd.Count)
-                rows.Add(new TreeRow { Kind = RowKind.Note, Text = L.T("tree.nearestOf", fnd.Count, fndN) });
+            else if (unfoundN > unfound.Count)
+                rows.Add(new TreeRow { Kind = RowKind.Note, Text = L.T("tree.nearestOf", unfound.Count, unfoundN) });
             if (got.Count > 0)
             {
                 // In search mode the found header is always open, whatever FoundOpen says.
@@ -210,14 +210,14 @@ internal sealed class PlacesTree
         foreach (var g in Groups(pw))
         {
             var lays = new List<int>();
-            int base_ = 0;
+            int groupFound = 0;
             for (int i = 0; i < pw.Cats.Count; i++)
-                if (pw.Cats[i].Group == g && vis[i] > 0) { lays.Add(i); base_ += vis[i]; }
+                if (pw.Cats[i].Group == g && vis[i] > 0) { lays.Add(i); groupFound += vis[i]; }
             if (lays.Count == 0) continue;
             // Found groups and layers are open by default because only shut keys are stored.
             // Main-tree groups and layers are closed until added to OpenGroups or OpenLayers.
             bool open = !FoundShutGroups.Contains(g);
-            rows.Add(new TreeRow { Kind = RowKind.Group, Depth = 1, Group = g, Open = open, Count = base_, InFound = true });
+            rows.Add(new TreeRow { Kind = RowKind.Group, Depth = 1, Group = g, Open = open, Count = groupFound, InFound = true });
             if (!open) continue;
             foreach (var i in lays)
             {

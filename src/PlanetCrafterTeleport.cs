@@ -20,7 +20,7 @@ namespace CalviRio.PlanetCrafterTeleport
         /// The marker written into the open-window field. Check and End compare against it to tell
         /// the mod's hold from a game window.
         /// </summary>
-        private const int UiPick = 12;
+        private const int Marker = 12;
 
         private static readonly FieldInfo OpenedUi = typeof(WindowsHandler).GetField(
             "_openedUi", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -65,7 +65,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 // The cursor state is read before it is unlocked below, or it would always read as
                 // unlocked. If SetValue throws, markerSet and Active stay false, so nothing is
                 // undone.
-                OpenedUi.SetValue(windows, (DataConfig.UiType)UiPick);
+                OpenedUi.SetValue(windows, (DataConfig.UiType)Marker);
                 markerSet = true;
                 // Active is set before Keep so that, if Keep or the cursor change throws, End in
                 // the catch re-enables whatever was already switched off.
@@ -96,7 +96,7 @@ namespace CalviRio.PlanetCrafterTeleport
             DataConfig.UiType at;
             try { at = h.GetOpenedUi(); }
             catch (Exception) { return "the window handler went away"; }
-            if (at != (DataConfig.UiType)UiPick)
+            if (at != (DataConfig.UiType)Marker)
             {
                 // Something else took the screen; leave the open-window field to it.
                 markerSet = false;
@@ -146,7 +146,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 // The field is reset only while it still holds the mod's marker, so a value the
                 // game wrote is never overwritten. The second windows test catches a destroyed
                 // handler.
-                if (markerSet && windows != null && windows && windows.GetOpenedUi() == (DataConfig.UiType)UiPick)
+                if (markerSet && windows != null && windows && windows.GetOpenedUi() == (DataConfig.UiType)Marker)
                     OpenedUi.SetValue(windows, (DataConfig.UiType)0);
             }
             catch (Exception e) { log.LogWarning("Input hold marker cleanup: " + e.GetType().Name); }
@@ -190,7 +190,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 var ui = windows.GetOpenedUi();
                 // With no window open, or only the mod's marker, there is nothing to leave to the
                 // game.
-                if (ui == (DataConfig.UiType)0 || ui == (DataConfig.UiType)UiPick) return set;
+                if (ui == (DataConfig.UiType)0 || ui == (DataConfig.UiType)Marker) return set;
                 var g = SafeManager<WindowsGamepadHandler>();
                 if (g == null || g.InputMap == null) return set;
                 // The gamepad map's first two maps belong to the open game window.
@@ -329,11 +329,11 @@ namespace CalviRio.PlanetCrafterTeleport
             var next = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(action, path) };
             foreach (var t in ours)
                 if (t.Key != action) next.Add(t);
-            Clash game1 = null;
+            Clash gameClash = null;
             foreach (var c in Find(next, game))
                 if (c.Ours == action && !c.Game) return c;
-                else if (c.Ours == action && c.Game && game1 == null) game1 = c;
-            return game1;
+                else if (c.Ours == action && c.Game && gameClash == null) gameClash = c;
+            return gameClash;
         }
 
         // A camel-case id split into words ("dpadUp" -> "dpad up").

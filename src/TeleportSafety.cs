@@ -96,10 +96,10 @@ namespace CalviRio.PlanetCrafterTeleport
             float height = controller.height * Mathf.Abs(playerScale.y);
             float radius = controller.radius * Mathf.Max(Mathf.Abs(playerScale.x), Mathf.Abs(playerScale.z));
             float skinWidth = controller.skinWidth * Mathf.Max(Mathf.Abs(playerScale.y), 1f);
-            Vector3 controllerCenter = player.transform.TransformVector(controller.center);
+            Vector3 centerOffset = player.transform.TransformVector(controller.center);
             // The ray runs down the capsule's axis, which the controller centre can shift away
             // from the pivot.
-            float x = request.X + controllerCenter.x, z = request.Z + controllerCenter.z;
+            float x = request.X + centerOffset.x, z = request.Z + centerOffset.z;
             // Without automatic height the search starts just above the saved point. For example,
             // a height of 2 gives a ray from Y+0.5 reaching 14 m down.
             float startY = request.Y + 0.5f, distance = height + 12f;
@@ -157,7 +157,7 @@ namespace CalviRio.PlanetCrafterTeleport
                 return false;
             }
             float pivotY;
-            if (!LandingGeometry.TryPivotY(ground.point.y, ground.normal.y, height, radius, controllerCenter.y, skinWidth, out pivotY))
+            if (!LandingGeometry.TryPivotY(ground.point.y, ground.normal.y, height, radius, centerOffset.y, skinWidth, out pivotY))
             {
                 reason = L.T("land.shape");
                 return false;
@@ -165,13 +165,13 @@ namespace CalviRio.PlanetCrafterTeleport
             // The pivot keeps the saved x and z. The centre offset is added back for the capsule
             // test.
             destination = new Vector3(request.X, pivotY, request.Z);
-            Vector3 controllerCentre = destination + controllerCenter;
+            Vector3 controllerCentre = destination + centerOffset;
             // Distance from the capsule centre to each end sphere. For example, height 2 and
             // radius 0.5 give 0.5.
             float capsuleHalfLine = height / 2f - radius;
-            Vector3 a = controllerCentre - Vector3.up * capsuleHalfLine;
+            Vector3 bottom = controllerCentre - Vector3.up * capsuleHalfLine;
             Vector3 top = controllerCentre + Vector3.up * capsuleHalfLine;
-            foreach (Collider c in Physics.OverlapCapsule(a, top, radius, Physics.AllLayers, QueryTriggerInteraction.Collide))
+            foreach (Collider c in Physics.OverlapCapsule(bottom, top, radius, Physics.AllLayers, QueryTriggerInteraction.Collide))
             {
                 bool contact;
                 if (c == null || OwnCollider(player, c) || c.GetComponentInParent<WaterVolume>() != null || c.isTrigger) continue;
