@@ -171,20 +171,19 @@ namespace CalviRio.PlanetCrafterTeleport
             // A cached texture that Unity has destroyed compares equal to null and is made again.
             if (solids.TryGetValue(key, out t) && t != null) return t;
             // HideAndDontSave keeps the texture through scene loads and out of asset unloading.
-            t = new Texture2D(1, 1, TextureFormat.RGBA32, false) { hideFlags = ProtectedHide };
+            t = new Texture2D(1, 1, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
             t.SetPixel(0, 0, c);
             t.Apply();
             solids[key] = t;
             return t;
         }
 
-        private const HideFlags ProtectedHide = HideFlags.HideAndDontSave;
         private Texture2D Png(string name)
         {
             byte[] file = Resource(name);
             if (file == null) return null;
             // The 2x2 size is replaced by the decoded image's size.
-            var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = ProtectedHide, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
+            var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
             // Returns null if the bytes are not a decodable image.
             if (!ImageConversion.LoadImage(t, file)) return null;
             return t;
